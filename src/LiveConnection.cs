@@ -220,7 +220,7 @@ internal sealed class LiveConnection : IDisposable
     {
         string? ticket;
         // The client is disposed before the socket opens; only the ticket is kept.
-        using (var client = new CompanionClient("https://gamestats.example"))
+        using (var client = new CompanionClient(AppSettings.ApiUrl))
         {
             LiveTicketResult result;
             try
@@ -256,7 +256,7 @@ internal sealed class LiveConnection : IDisposable
             // Linked so that closing the app also cancels a connect still in progress.
             using var connectTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             connectTimeout.CancelAfter(TimeSpan.FromSeconds(15));
-            await socket.ConnectAsync(new Uri($"wss://api.gamestats.example/live?ticket={Uri.EscapeDataString(ticket)}"), connectTimeout.Token);
+            await socket.ConnectAsync(new Uri($"{AppSettings.LiveSocketUrl}?ticket={Uri.EscapeDataString(ticket)}"), connectTimeout.Token);
         }
         catch
         {

@@ -86,7 +86,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 using var apiClient = new ApiClient();
                 var updateTask = apiClient.CheckForUpdateAsync(_userConfig.Language);
                 var apiPingTask = apiClient.HealthCheckAsync();
-                using var startupClient = new CompanionClient("https://tarkalyzer.example");
+                using var startupClient = new CompanionClient(AppSettings.WebsiteUrl);
                 websiteAvailable = await startupClient.PingAsync();
                 apiAvailable = await apiPingTask;
                 startupUpdate = await updateTask;
@@ -159,9 +159,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 _updateDialogOpen = false;
             }
 
-            // Every outcome except Postponed ends the app, including when the dialog is closed in
+            // Every outcome except DeclinedSnooze ends the app, including when the dialog is closed in
             // some other way.
-            if (outcome != UpdateOutcome.Postponed)
+            if (outcome != UpdateOutcome.DeclinedSnooze)
                 ShutdownApplication();
         }
 
@@ -310,7 +310,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             }
             try
             {
-                using var client = new CompanionClient("https://tarkalyzer.example");
+                using var client = new CompanionClient(AppSettings.WebsiteUrl);
                 var profile = await client.GetProfileAsync(_userConfig.Token);
                 ReportApiAvailability(profile is not null);
                 _mainForm?.UpdateProfile(profile);
@@ -339,7 +339,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
                 if (result == DialogResult.OK && loginForm.LoginClicked)
                 {
-                    var baseUrl = "https://tarkalyzer.example";
+                    var baseUrl = AppSettings.WebsiteUrl;
 
                     // Pre-flight: check API reachability before opening browser
                     using var tempClient = new CompanionClient(baseUrl);
@@ -458,7 +458,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             StopLive();
             if (!_userConfig.IsPaired) return;
 
-            _client = new CompanionClient("https://tarkalyzer.example");
+            _client = new CompanionClient(AppSettings.WebsiteUrl);
             var live = new LiveConnection(() => _userConfig.Token, () => _userConfig.Language);
             live.Connected += () => _ui.Post(_ =>
             {
@@ -804,7 +804,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                     var result = await _client.SyncTasksAsync(_userConfig.Token, ids, batch.Key, _userConfig.Language, ct);
                     switch (result.Status)
                     {
-                        case TaskSyncStatus.Synced:
+                        case TaskSyncStatus.Success:
                             ReportApiAvailability(true);
                             foreach (var task in result.Tasks)
                                 _mainForm?.AddTaskActivity(task.Name, result.GameMode);
@@ -949,7 +949,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             await StopLive();
             if (!string.IsNullOrEmpty(token))
             {
-                using var client = new CompanionClient("https://tarkalyzer.example");
+                using var client = new CompanionClient(AppSettings.WebsiteUrl);
                 await client.RevokeAsync(token);
             }
 

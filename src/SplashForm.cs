@@ -1,4 +1,4 @@
-using Tarkalyzer.Shared;
+using Albetro.Shared;
 
 namespace TorlaVel;
 

@@ -7,6 +7,7 @@ internal enum TaskSyncStatus
 {
     Failed,
     Success,
+    ProfileMissing,
     Unauthorized
 }
 

@@ -171,7 +171,7 @@ internal sealed class UninstallForm : TarkForm
         // Revoke the stored session when the user asked to remove their data.
         if (removeData && !string.IsNullOrWhiteSpace(_token))
         {
-            using var client = new CompanionClient("https://albetro.example");
+            using var client = new CompanionClient(AppSettings.AccountUrl);
             await client.RevokeAsync(_token, CancellationToken.None);
         }
 

@@ -42,8 +42,7 @@ internal sealed record Keybind(
         var vk = 0;
         var mouse = MouseKey.None;
 
-        foreach (var part in text.Split('+', StringSplitOptions.RemoveEmptyEntries
-                                           | StringSplitOptions.TrimEntries))
+        foreach (var part in text.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0))
         {
             switch (part.ToLowerInvariant())
             {
