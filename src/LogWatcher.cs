@@ -61,7 +61,7 @@ internal sealed class LogWatcher : IDisposable
     ///   2026-04-26 13:07:43.545|Info|application|scene preset path:customs_preset.bundle
     /// </summary>
     private static readonly Regex MapBundlePattern = new Regex(
-        @"application\|scene preset path:\s*(\S+?)(?:_preset)?\s*$",
+        @"application\|scene preset path:\s*(\S+?)(?:_preset)?(?:\.bundle)?\s*$",
         RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
     /// <summary>

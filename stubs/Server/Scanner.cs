@@ -1,0 +1,59 @@
+// Stand-in for the scanner part of the maker's API: the Argus pack offer, the pack file, its key,
+// and item prices per game type, from data/scanner/. The pack is built at startup from items.json
+// (plain JSON): IV + AES-256-CBC with a fixed stub key, IV derived from the content, so its SHA-256
+// is the same on every start.
+using System.Security.Cryptography;
+
+public static class ScannerEndpoints
+{
+    private static readonly HttpClient Loopback = new();
+
+    public static void MapScanner(this WebApplication app, string dataDir)
+    {
+        var dir = Path.Combine(dataDir, "scanner");
+        var items = File.ReadAllBytes(Path.Combine(dir, "items.json"));
+        var key = SHA256.HashData("torlavel-stub-argus-key"u8.ToArray());
+        using var aes = Aes.Create();
+        aes.Key = key;
+        var iv = SHA256.HashData(items)[..16];
+        var pack = iv.Concat(aes.EncryptCbc(items, iv)).ToArray();
+        var version = System.Text.Json.JsonDocument.Parse(items).RootElement.GetProperty("version").GetString();
+        var sha256 = Convert.ToHexString(SHA256.HashData(pack)).ToLowerInvariant();
+        // POST /admin/scanner/corrupt?on=true: the file is served with one byte changed, the offer unchanged.
+        var corrupt = false;
+
+        // A bearer counts when the website part of this server knows it: its profile call answers 200.
+        async Task<bool> Authorized(HttpContext context)
+        {
+            var header = context.Request.Headers.Authorization.ToString();
+            if (!header.StartsWith("Bearer ")) return false;
+            using var request = new HttpRequestMessage(HttpMethod.Get,
+                $"{context.Request.Scheme}://{context.Request.Host}/companion/profile");
+            request.Headers.TryAddWithoutValidation("Authorization", header);
+            using var response = await Loopback.SendAsync(request);
+            return response.IsSuccessStatusCode;
+        }
+
+        app.MapGet("/api/scanner/pack", async (HttpContext c) => await Authorized(c)
+            ? Results.Json(new { version, size = pack.Length, sha256 })
+            : Results.Unauthorized());
+        app.MapGet("/api/scanner/pack/file", async (HttpContext c) =>
+        {
+            if (!await Authorized(c)) return Results.Unauthorized();
+            var bytes = pack.ToArray();
+            if (corrupt) bytes[^1] ^= 0xFF;
+            return Results.File(bytes, "application/octet-stream");
+        });
+        app.MapGet("/api/scanner/pack/key", async (HttpContext c) => await Authorized(c)
+            ? Results.Json(new { key = Convert.ToBase64String(key) })
+            : Results.Unauthorized());
+        app.MapGet("/api/scanner/prices", (string? gameType) => gameType is "regular" or "pve"
+            ? Results.Bytes(File.ReadAllBytes(Path.Combine(dir, $"prices-{gameType}.json")), "application/json")
+            : Results.BadRequest("gameType must be regular or pve"));
+        app.MapPost("/admin/scanner/corrupt", (bool on) =>
+        {
+            corrupt = on;
+            return Results.NoContent();
+        });
+    }
+}
