@@ -55,9 +55,6 @@ internal sealed class MainForm : TarkForm
     private readonly Label _volumeValue = Caption(316, 350, 40, 24, color: Palette.Text);
     private readonly Label _saveStatus = Caption(12, 452, 380, 24);
 
-    // The scanner settings as the form started with or last saved them.
-    private (bool, string, string, Keybind, bool) _scannerState;
-
     public MainForm(UserConfig config)
     {
         Text = "TorlaVel";
@@ -162,7 +159,6 @@ internal sealed class MainForm : TarkForm
             Caption(510, 330, 186, 36, text: Localization.T("settings.keybind_hint")),
             _saveStatus, save,
         ]);
-        _scannerState = ScannerState(config);
 
         Controls.AddRange([logo, title, _dashboardTab, _settingsTab, _updateButton, close, rule, _dashboard, _settings]);
         foreach (Control chrome in new Control[] { logo, title })
@@ -242,13 +238,16 @@ internal sealed class MainForm : TarkForm
     /// <summary>
     /// Writes the editors into a freshly loaded config and saves it, switches the UI language,
     /// and raises SettingsSaved, plus ScannerSettingsChanged when a scanner setting differs from
-    /// the last saved one. An unparsable keybind saves nothing and returns false.
+    /// the saved one. An unparsable keybind saves nothing and returns false.
     /// </summary>
     internal bool SaveSettings()
     {
         if (!Keybind.TryParse(KeybindBox.Text, out var keybind)) return false;
 
         var config = UserConfig.Load();
+        // Compared with what is on disk, so a scanner the app switched off after a failed start
+        // counts as changed when the user saves it on again.
+        var scannerBefore = ScannerState(config);
         config.Language = Languages[LanguageBox.SelectedIndex];
         config.AutoSyncTasks = AutoSyncBox.Checked;
         config.AutoDeleteScreenshots = AutoDeleteBox.Checked;
@@ -266,10 +265,8 @@ internal sealed class MainForm : TarkForm
 
         KeybindBox.Text = config.ScanKeybind;
         Localization.CurrentLanguage = config.Language;
-        var scannerChanged = ScannerState(config) != _scannerState;
-        _scannerState = ScannerState(config);
         SettingsSaved?.Invoke(config);
-        if (scannerChanged) ScannerSettingsChanged?.Invoke(config);
+        if (ScannerState(config) != scannerBefore) ScannerSettingsChanged?.Invoke(config);
         return true;
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the services TorlaVel talks to: the companion website (pairing, profile, task sync),
 // its API (health, updates, live tickets) and the live WebSocket. A small local server with one
-// local account and in-memory state, for development runs and the test suite; not the real services.
+// local account and in-memory state (issued tokens are kept in a file, as the site keeps them, so a
+// restart keeps the app paired), for development runs and the test suite; not the real services.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -20,7 +21,9 @@ var catalogue = JsonSerializer.Deserialize<CatalogueTask[]>(File.ReadAllText(Pat
 // Completed task ids per game mode profile; a mode without a profile has no entry.
 var completed = account.Profiles.ToDictionary(p => p, _ => new HashSet<string>());
 var nonces = new ConcurrentDictionary<string, byte>();
-var tokens = new ConcurrentDictionary<string, byte>();
+var tokensFile = Arg("--tokens") ?? Path.Combine(Path.GetTempPath(), $"torlavel-stub-{port}.tokens");
+var tokens = new ConcurrentDictionary<string, byte>(
+    (File.Exists(tokensFile) ? File.ReadAllLines(tokensFile) : []).ToDictionary(t => t, _ => (byte)0));
 var tickets = new ConcurrentDictionary<string, string>();
 var sockets = new ConcurrentDictionary<LiveClient, byte>();
 var received = new ConcurrentQueue<string>();
@@ -55,6 +58,7 @@ app.MapGet("/companion/authorize", (string? nonce) =>
 
     var token = RandomHex(32);
     tokens[token] = 0;
+    SaveTokens();
     return Results.Redirect("tarkalyzer://auth?token=" + token);
 });
 app.MapPost("/companion/revoke", (HttpContext context) =>
@@ -240,11 +244,14 @@ void Revoke(string token)
         return;
     }
 
+    SaveTokens();
     foreach (var client in sockets.Keys.Where(c => c.Token == token))
     {
         _ = client.CloseAsync((WebSocketCloseStatus)4001, "unlinked");
     }
 }
+
+void SaveTokens() => File.WriteAllLines(tokensFile, tokens.Keys);
 
 JsonObject UpdateJson() => new()
 {

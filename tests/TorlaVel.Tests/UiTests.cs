@@ -61,15 +61,22 @@ public sealed class UiTests
             Assert.Equal((true, "accurate", "Ctrl+F5"), (changed.ItemScannerEnabled, changed.ScanMode, changed.ScanKeybind));
             Assert.Equal("Ctrl+F5", UserConfig.Load().ScanKeybind);
 
-            // Saving the same scanner settings again is not a scanner change.
+            // Saving the same scanner settings again is not a scanner change...
             Assert.True(form.SaveSettings());
             Assert.Equal((3, 1), (saved.Count, scanner.Count));
+            // ...but it is once the app has switched the scanner off on disk after a failed start.
+            var off = UserConfig.Load();
+            off.ItemScannerEnabled = false;
+            off.Save();
+            Assert.True(form.SaveSettings());
+            Assert.Equal((4, 2), (saved.Count, scanner.Count));
+            Assert.True(scanner[1].ItemScannerEnabled);
 
             // An unusable keybind (a bare left click) saves nothing and raises nothing.
             form.KeybindBox.Text = "MouseLeft";
             form.VolumeBar.Value = 10;
             Assert.False(form.SaveSettings());
-            Assert.Equal((3, 1), (saved.Count, scanner.Count));
+            Assert.Equal((4, 2), (saved.Count, scanner.Count));
             Assert.Equal((55, "Ctrl+F5"), (UserConfig.Load().SoundVolume, UserConfig.Load().ScanKeybind));
         }
         finally
