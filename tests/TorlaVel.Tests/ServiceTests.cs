@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -173,6 +174,33 @@ public sealed class ServiceTests(StubServerFixture server)
         live.Unlinked += () => unlinked.TrySetResult(true);
         live.Start();
         await Within(unlinked.Task);
+    }
+
+    [Fact]
+    public async Task Uninstall_starts_the_helper_with_pid_and_data_folders_then_revokes_the_token()
+    {
+        var token = await PairAsync();
+        var log = Path.Combine(Path.GetDirectoryName(UninstallForm.UninstallerPath)!, "uninstall.log");
+        File.Delete(log);
+        var started = false;
+        var ui = new Thread(() =>
+        {
+            using var form = new UninstallForm(token);
+            form.Controls.OfType<Albetro.Shared.TarkCheckBox>().Single().Checked = true;
+            var confirm = form.Controls.OfType<Albetro.Shared.TarkButton>().Single(b => b.Text == Localization.T("uninstall.confirm"));
+            form.Shown += (_, _) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(confirm, [EventArgs.Empty]);
+            form.ShowDialog();
+            started = form.UninstallStarted;
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(TimeSpan.FromSeconds(20)) && started);
+
+        using var client = new CompanionClient(server.Url);
+        Assert.Null(await client.GetProfileAsync(token));
+        var expected = $"/uninstall-now /pid={System.Diagnostics.Process.GetCurrentProcess().Id} /remove-data /roaming={AppSettings.RoamingDataDir} /local={AppSettings.LocalDataDir}";
+        for (var i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains(expected)); i++) await Task.Delay(100);
+        Assert.Contains(expected, File.ReadAllText(log));
     }
 
     private async Task<string> PairAsync()
