@@ -182,19 +182,12 @@ public sealed class ServiceTests(StubServerFixture server)
         var token = await PairAsync();
         var log = Path.Combine(Path.GetDirectoryName(UninstallForm.UninstallerPath)!, "uninstall.log");
         File.Delete(log);
-        var started = false;
-        var ui = new Thread(() =>
-        {
-            using var form = new UninstallForm(token);
-            form.Controls.OfType<Albetro.Shared.TarkCheckBox>().Single().Checked = true;
-            var confirm = form.Controls.OfType<Albetro.Shared.TarkButton>().Single(b => b.Text == Localization.T("uninstall.confirm"));
-            form.Shown += (_, _) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(confirm, [EventArgs.Empty]);
-            form.ShowDialog();
-            started = form.UninstallStarted;
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(ui.Join(TimeSpan.FromSeconds(20)) && started);
+        var form = new UninstallForm(token);
+        form.Controls.OfType<Albetro.Shared.TarkCheckBox>().Single().Checked = true;
+        // What the Uninstall button runs; the form is never shown, so no message loop is needed.
+        SynchronizationContext.SetSynchronizationContext(null);
+        await (Task)typeof(UninstallForm).GetMethod("StartAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
+        Assert.True(form.UninstallStarted);
 
         using var client = new CompanionClient(server.Url);
         Assert.Null(await client.GetProfileAsync(token));
