@@ -57,32 +57,18 @@ internal sealed class ApiClient : IDisposable
     public async Task<string?> DownloadInstallerAsync(UpdateInfo update, IProgress<double> progress, CancellationToken ct)
     {
         var path = Path.Combine(Path.GetTempPath(), $"TorlaVel-Setup-{update.Version}.exe");
-        // Off the caller's context, so its continuation is queued after the progress reports
-        // rather than run before them.
         try
         {
             progress.Report(0);
+            // Off the caller's context, so its continuation is queued after the progress reports
+            // rather than run before them.
             using var response = await _http.GetAsync(update.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength;
-            using (var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
             using (var target = File.Create(path))
             {
-                var buffer = new byte[81920];
-                long done = 0;
-                int read;
-                while ((read = await source.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0)
-                {
-                    await target.WriteAsync(buffer, 0, read, ct).ConfigureAwait(false);
-                    done += read;
-                    if (total > 0)
-                    {
-                        progress.Report(Math.Min(1.0, (double)done / total.Value));
-                    }
-                }
+                await Download.CopyAsync(response, target, progress, ct).ConfigureAwait(false);
             }
 
-            progress.Report(1);
             return path;
         }
         catch

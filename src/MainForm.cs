@@ -183,7 +183,7 @@ internal sealed class MainForm : TarkForm
 
     /// <summary>Null means no mode detected yet; any other mode is labelled as TrayApplicationContext does.</summary>
     public void UpdateGameMode(string? gameMode) =>
-        _gameMode.Text = gameMode is null ? Localization.T("dashboard.mode_unknown") : ModeLabel(gameMode);
+        _gameMode.Text = gameMode is null ? Localization.T("dashboard.mode_unknown") : TrayApplicationContext.GameModeLabel(gameMode);
 
     /// <summary>Null shows the placeholder until the profile loads.</summary>
     public void UpdateProfile(CompanionProfile? profile)
@@ -223,7 +223,7 @@ internal sealed class MainForm : TarkForm
     }
 
     public void AddTaskActivity(string name, string? gameMode) =>
-        AddActivity(Localization.T("dashboard.task_synced", name, ModeLabel(gameMode)));
+        AddActivity(Localization.T("dashboard.task_synced", name, TrayApplicationContext.GameModeLabel(gameMode)));
 
     /// <summary>Newest first, each line stamped with the local time.</summary>
     public void AddActivity(string text) => _activity.Items.Insert(0, (DateTime.Now.ToString("HH:mm"), text));
@@ -312,14 +312,6 @@ internal sealed class MainForm : TarkForm
 
     private static (bool, string, string, Keybind, bool) ScannerState(UserConfig config) =>
         (config.ItemScannerEnabled, config.ScanMode, config.OverlayType, Keybind.ParseOrDefault(config.ScanKeybind), config.OverlayAlwaysOnTop);
-
-    /// <summary>The same labels as TrayApplicationContext's GameModeLabel; null is PVP there too.</summary>
-    private static string ModeLabel(string? gameMode) => gameMode switch
-    {
-        "pve" => "PVE",
-        "seasonal" => "Seasonal",
-        _ => "PVP",
-    };
 
     private static Panel Page() => new() { Location = new Point(12, 57), Size = new Size(696, 490), BackColor = Color.Transparent };
 

@@ -835,7 +835,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         /// <summary>
         /// Any mode that is not "pve" or "seasonal", null included, is labelled PVP.
         /// </summary>
-        private static string GameModeLabel(string gameMode) => gameMode switch
+        internal static string GameModeLabel(string? gameMode) => gameMode switch
         {
             "pve" => "PVE",
             "seasonal" => "Seasonal",

@@ -198,7 +198,7 @@ app.MapPost("/admin/revoke", (string? token) =>
 });
 app.MapGet("/admin/received", () => Results.Json(received.ToArray()));
 
-app.MapScanner(dataDir);
+app.MapScanner(dataDir, context => Token(context) is not null);
 Log($"stub server on {baseUrl}, data {dataDir}, installer {installerPath}");
 app.Run();
 

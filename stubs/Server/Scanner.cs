@@ -6,9 +6,8 @@ using System.Security.Cryptography;
 
 public static class ScannerEndpoints
 {
-    private static readonly HttpClient Loopback = new();
-
-    public static void MapScanner(this WebApplication app, string dataDir)
+    /// <summary><paramref name="authorized"/>: whether the request's bearer is a token the website part issued.</summary>
+    public static void MapScanner(this WebApplication app, string dataDir, Func<HttpContext, bool> authorized)
     {
         var dir = Path.Combine(dataDir, "scanner");
         var items = File.ReadAllBytes(Path.Combine(dir, "items.json"));
@@ -22,29 +21,17 @@ public static class ScannerEndpoints
         // POST /admin/scanner/corrupt?on=true: the file is served with one byte changed, the offer unchanged.
         var corrupt = false;
 
-        // A bearer counts when the website part of this server knows it: its profile call answers 200.
-        async Task<bool> Authorized(HttpContext context)
-        {
-            var header = context.Request.Headers.Authorization.ToString();
-            if (!header.StartsWith("Bearer ")) return false;
-            using var request = new HttpRequestMessage(HttpMethod.Get,
-                $"{context.Request.Scheme}://{context.Request.Host}/companion/profile");
-            request.Headers.TryAddWithoutValidation("Authorization", header);
-            using var response = await Loopback.SendAsync(request);
-            return response.IsSuccessStatusCode;
-        }
-
-        app.MapGet("/api/scanner/pack", async (HttpContext c) => await Authorized(c)
+        app.MapGet("/api/scanner/pack", (HttpContext c) => authorized(c)
             ? Results.Json(new { version, size = pack.Length, sha256 })
             : Results.Unauthorized());
-        app.MapGet("/api/scanner/pack/file", async (HttpContext c) =>
+        app.MapGet("/api/scanner/pack/file", (HttpContext c) =>
         {
-            if (!await Authorized(c)) return Results.Unauthorized();
+            if (!authorized(c)) return Results.Unauthorized();
             var bytes = pack.ToArray();
             if (corrupt) bytes[^1] ^= 0xFF;
             return Results.File(bytes, "application/octet-stream");
         });
-        app.MapGet("/api/scanner/pack/key", async (HttpContext c) => await Authorized(c)
+        app.MapGet("/api/scanner/pack/key", (HttpContext c) => authorized(c)
             ? Results.Json(new { key = Convert.ToBase64String(key) })
             : Results.Unauthorized());
         app.MapGet("/api/scanner/prices", (string? gameType) => gameType is "regular" or "pve"
