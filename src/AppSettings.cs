@@ -31,6 +31,9 @@ internal static class AppSettings
     /// <summary>The maker's account site, where a session is revoked on uninstall.</summary>
     public static string AccountUrl => IsLive ? "https://albetro.example" : Server;
 
+    /// <summary>Where the scanner's item icons are fetched from.</summary>
+    public static string ItemIconUrl => IsLive ? "https://assets.tarkov.dev" : Server;
+
     /// <summary>The live WebSocket endpoint.</summary>
     public static string LiveSocketUrl => IsLive ? "wss://api.gamestats.example/live" : "ws" + Server.Substring(4) + "/live";
 }

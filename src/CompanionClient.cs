@@ -64,7 +64,7 @@ internal sealed class CompanionClient : IDisposable
     }
 
     /// <summary>Ends the token's session on the site; a failure is ignored.</summary>
-    public async Task RevokeAsync(string token, CancellationToken ct = default)
+    public async Task RevokeAsync(string? token, CancellationToken ct = default)
     {
         try
         {

@@ -182,8 +182,11 @@ internal sealed class MainForm : TarkForm
     }
 
     /// <summary>Null means no mode detected yet; any other mode is labelled as TrayApplicationContext does.</summary>
-    public void UpdateGameMode(string? gameMode) =>
+    public void UpdateGameMode(string? gameMode)
+    {
+        if (InvokeRequired) { BeginInvoke(() => UpdateGameMode(gameMode)); return; }
         _gameMode.Text = gameMode is null ? Localization.T("dashboard.mode_unknown") : TrayApplicationContext.GameModeLabel(gameMode);
+    }
 
     /// <summary>Null shows the placeholder until the profile loads.</summary>
     public void UpdateProfile(CompanionProfile? profile)
@@ -222,11 +225,18 @@ internal sealed class MainForm : TarkForm
         _scannerProgress.Value = (float)(busy?.Fraction ?? 0);
     }
 
-    public void AddTaskActivity(string name, string? gameMode) =>
+    public void AddTaskActivity(string name, string? gameMode)
+    {
+        if (InvokeRequired) { BeginInvoke(() => AddTaskActivity(name, gameMode)); return; }
         AddActivity(Localization.T("dashboard.task_synced", name, TrayApplicationContext.GameModeLabel(gameMode)));
+    }
 
-    /// <summary>Newest first, each line stamped with the local time.</summary>
-    public void AddActivity(string text) => _activity.Items.Insert(0, (DateTime.Now.ToString("HH:mm"), text));
+    /// <summary>Newest first, each line stamped with the local time; called from any thread.</summary>
+    public void AddActivity(string text)
+    {
+        if (InvokeRequired) { BeginInvoke(() => AddActivity(text)); return; }
+        _activity.Items.Insert(0, (DateTime.Now.ToString("HH:mm"), text));
+    }
 
     public void BringToForeground()
     {

@@ -10,10 +10,16 @@ namespace TorlaVel.Scanner;
 /// offer, else a fresh download that must match before it replaces it; and the pack's key, which
 /// is never stored.
 /// </summary>
-internal sealed class ArgusPackManager(Func<string?> token) : IDisposable
+internal sealed class ArgusPackManager : IDisposable
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
+    private readonly Func<string?> _token;
+
+    public ArgusPackManager(Func<string?> token)
+    {
+        _token = token;
+    }
 
     public static string Folder => Path.Combine(AppSettings.LocalDataDir, "Argus");
 
@@ -25,7 +31,7 @@ internal sealed class ArgusPackManager(Func<string?> token) : IDisposable
     /// </summary>
     public async Task<PackSource> EnsureAsync(IProgress<double> progress, CancellationToken ct)
     {
-        string? bearer = token();
+        string? bearer = _token();
         if (string.IsNullOrWhiteSpace(bearer)) throw new ScannerDataUnavailableException("Not signed in.");
         try
         {

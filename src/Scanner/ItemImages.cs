@@ -59,7 +59,7 @@ internal sealed class ItemImages : IDisposable
             // folder.
             if (bytes is null)
             {
-                bytes = await _http.GetByteArrayAsync($"https://assets.tarkov.dev/{itemId}-base-image.webp", ct);
+                bytes = await _http.GetByteArrayAsync($"{AppSettings.ItemIconUrl}/{itemId}-base-image.webp", ct);
                 // The file is written only after the whole download arrived, so a dropped
                 // connection leaves no partial file behind.
                 Directory.CreateDirectory(Folder);

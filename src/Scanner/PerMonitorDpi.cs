@@ -23,12 +23,19 @@ internal static class PerMonitorDpi
         }
     }
 
-    private sealed class Scope(IntPtr previous) : IDisposable
+    private sealed class Scope : IDisposable
     {
+        private readonly IntPtr _previous;
+
+        public Scope(IntPtr previous)
+        {
+            _previous = previous;
+        }
+
         // Zero: the switch failed or was unavailable, so there is nothing to restore.
         public void Dispose()
         {
-            if (previous != IntPtr.Zero) SetThreadDpiAwarenessContext(previous);
+            if (_previous != IntPtr.Zero) SetThreadDpiAwarenessContext(_previous);
         }
     }
 

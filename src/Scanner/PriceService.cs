@@ -11,11 +11,19 @@ internal sealed record TraderOffer(string Name, long Price);
 internal sealed record ItemPrice(long? Flea, IReadOnlyList<TraderOffer> Traders);
 
 /// <summary>One game type's prices as loaded at <see cref="LoadedAt"/>.</summary>
-internal sealed class PriceSnapshot(DateTime loadedAt, IReadOnlyDictionary<string, ItemPrice> items)
+internal sealed class PriceSnapshot
 {
-    public DateTime LoadedAt { get; } = loadedAt;
+    private readonly IReadOnlyDictionary<string, ItemPrice> _items;
 
-    public ItemPrice? Find(string itemId) => items.TryGetValue(itemId, out ItemPrice? price) ? price : null;
+    public PriceSnapshot(DateTime loadedAt, IReadOnlyDictionary<string, ItemPrice> items)
+    {
+        LoadedAt = loadedAt;
+        _items = items;
+    }
+
+    public DateTime LoadedAt { get; }
+
+    public ItemPrice? Find(string itemId) => _items.TryGetValue(itemId, out ItemPrice? price) ? price : null;
 }
 
 /// <summary>

@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 namespace Argus;
 
 /// <summary>An item the pack knows.</summary>
-public sealed record ItemInfo(string Id, string Name, string ShortName);
+public sealed record ItemInfo(string Id, string Name);
 
 /// <summary>
 /// How the embedding guess runs. The stand-in honours <paramref name="Enabled"/> (no guesses when
@@ -47,7 +47,7 @@ public sealed class ArgusPack : IDisposable
             using ICryptoTransform decryptor = aes.CreateDecryptor();
             byte[] json = decryptor.TransformFinalBlock(bytes, 16, bytes.Length - 16);
             var items = JsonSerializer.Deserialize<PackJson>(json)?.Items ?? throw new InvalidDataException("Empty pack.");
-            return new ArgusPack(items.Select(i => (new ItemInfo(i.Id, i.Name, i.ShortName ?? i.Name),
+            return new ArgusPack(items.Select(i => (new ItemInfo(i.Id, i.Name),
                 Convert.ToInt32(i.Color.Substring(1, 2), 16), Convert.ToInt32(i.Color.Substring(3, 2), 16),
                 Convert.ToInt32(i.Color.Substring(5, 2), 16))).ToList(), options);
         }
@@ -62,7 +62,7 @@ public sealed class ArgusPack : IDisposable
     /// overrides; the stand-in has none and ignores them.
     /// </summary>
     public EvidenceScanner CreateScanner(Ocr.ITooltipReader? tooltipReader, object? tooltipModel, object? gridModel)
-        => new(_colours, tooltipReader, _options.Enabled);
+        => new(_colours, _options.Enabled);
 
     public void Dispose() { }
 
@@ -75,7 +75,6 @@ public sealed class ArgusPack : IDisposable
     {
         [JsonPropertyName("id")] public string Id { get; set; } = "";
         [JsonPropertyName("name")] public string Name { get; set; } = "";
-        [JsonPropertyName("shortName")] public string? ShortName { get; set; }
         [JsonPropertyName("color")] public string Color { get; set; } = "#000000";
     }
 }

@@ -1,7 +1,5 @@
 // Stand-in for the Argus scanner (see ArgusPack.cs): it finds an item by the colour of the pixels
 // around the given point, so what it reports comes only from the frame it is handed.
-using Argus.Ocr;
-
 namespace Argus;
 
 public enum ScanMode { Grid, Accurate }
@@ -25,8 +23,8 @@ public sealed record Match(string ItemId, ImageRect Bounds);
 /// <summary>The nearest item when nothing matched for certain; Similarity 0..1.</summary>
 public sealed record EmbeddingGuess(IReadOnlyList<string> ItemIds, double Similarity, ImageRect? Bounds);
 
-/// <summary>Accurate mode's evidence: whether the tooltip was found for the item, and its text.</summary>
-public sealed record TooltipEvidence(bool Anchored, string? Text);
+/// <summary>Accurate mode's evidence: whether the tooltip was found for the item.</summary>
+public sealed record TooltipEvidence(bool Anchored);
 
 public sealed record Recognition(RecognitionStatus Status, Match? Best, EmbeddingGuess? Embedding, TooltipEvidence? Tooltip)
 {
@@ -45,13 +43,11 @@ public sealed class EvidenceScanner : IDisposable
     private const int Reach = 2;
 
     private readonly List<(ItemInfo Item, int R, int G, int B)> _colours;
-    private readonly ITooltipReader? _reader;
     private readonly bool _guesses;
 
-    internal EvidenceScanner(List<(ItemInfo, int, int, int)> colours, ITooltipReader? reader, bool guesses)
+    internal EvidenceScanner(List<(ItemInfo, int, int, int)> colours, bool guesses)
     {
         _colours = colours;
-        _reader = reader;
         _guesses = guesses;
     }
 
@@ -86,14 +82,14 @@ public sealed class EvidenceScanner : IDisposable
             string id = _colours[best].Item.Id;
             return new Recognition(RecognitionStatus.Found, new Match(id, bounds),
                 new EmbeddingGuess(new[] { id }, 1 - distance / 255.0, bounds),
-                accurate ? new TooltipEvidence(true, _reader?.Read(frame, bounds)) : null);
+                accurate ? new TooltipEvidence(true) : null);
         }
 
         EmbeddingGuess? guess = _guesses && best >= 0 && distance <= GuessTolerance
             ? new EmbeddingGuess(new[] { _colours[best].Item.Id }, 1 - distance / (2.0 * GuessTolerance),
                 Region(frame, seedX, seedY, best, GuessTolerance))
             : null;
-        return new Recognition(RecognitionStatus.NotFound, null, guess, accurate ? new TooltipEvidence(false, null) : null);
+        return new Recognition(RecognitionStatus.NotFound, null, guess, accurate ? new TooltipEvidence(false) : null);
     }
 
     public void Dispose() { }

@@ -10,7 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var port = Arg("--port") ?? "5080";
-var dataDir = Arg("--data") ?? FindDataDir();
+var dataDir = FindDataDir();
 var installerPath = Arg("--installer") ?? Path.Combine(dataDir, "installer.bin");
 var baseUrl = $"http://127.0.0.1:{port}";
 var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
@@ -21,7 +21,7 @@ var catalogue = JsonSerializer.Deserialize<CatalogueTask[]>(File.ReadAllText(Pat
 // Completed task ids per game mode profile; a mode without a profile has no entry.
 var completed = account.Profiles.ToDictionary(p => p, _ => new HashSet<string>());
 var nonces = new ConcurrentDictionary<string, byte>();
-var tokensFile = Arg("--tokens") ?? Path.Combine(Path.GetTempPath(), $"torlavel-stub-{port}.tokens");
+var tokensFile = Path.Combine(Path.GetTempPath(), $"torlavel-stub-{port}.tokens");
 var tokens = new ConcurrentDictionary<string, byte>(
     (File.Exists(tokensFile) ? File.ReadAllLines(tokensFile) : []).ToDictionary(t => t, _ => (byte)0));
 var tickets = new ConcurrentDictionary<string, string>();
@@ -187,9 +187,9 @@ app.MapPost("/admin/release", async (ReleaseRequest request) =>
 
     return Results.Json(update);
 });
-app.MapPost("/admin/revoke", (string? token) =>
+app.MapPost("/admin/revoke", () =>
 {
-    foreach (var t in token is null ? tokens.Keys.ToArray() : [token])
+    foreach (var t in tokens.Keys.ToArray())
     {
         Revoke(t);
     }
@@ -221,7 +221,7 @@ static string FindDataDir()
         }
     }
 
-    throw new DirectoryNotFoundException("stubs/Server/data not found; pass --data <dir>");
+    throw new DirectoryNotFoundException("stubs/Server/data not found");
 }
 
 static string RandomHex(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();

@@ -1,5 +1,5 @@
 // Stand-in for the scanner part of the maker's API: the Argus pack offer, the pack file, its key,
-// and item prices per game type, from data/scanner/. The pack is built at startup from items.json
+// item prices per game type and the item icons, from data/scanner/. The pack is built at startup from items.json
 // (plain JSON): IV + AES-256-CBC with a fixed stub key, IV derived from the content, so its SHA-256
 // is the same on every start.
 using System.Security.Cryptography;
@@ -37,6 +37,10 @@ public static class ScannerEndpoints
         app.MapGet("/api/scanner/prices", (string? gameType) => gameType is "regular" or "pve"
             ? Results.Bytes(File.ReadAllBytes(Path.Combine(dir, $"prices-{gameType}.json")), "application/json")
             : Results.BadRequest("gameType must be regular or pve"));
+        // The item icons, as the asset host serves them; an id without a file is a 404.
+        app.MapGet("/{id}-base-image.webp", (string id) => File.Exists(Path.Combine(dir, "icons", id + ".webp"))
+            ? Results.File(File.ReadAllBytes(Path.Combine(dir, "icons", id + ".webp")), "image/webp")
+            : Results.NotFound());
         app.MapPost("/admin/scanner/corrupt", (bool on) =>
         {
             corrupt = on;

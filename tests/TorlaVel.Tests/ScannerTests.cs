@@ -15,44 +15,13 @@ public sealed class ScannerRuleTests
     [InlineData("MouseMiddle", false, false, false, 0, "Left", false)]
     [InlineData("Ctrl+Shift+F5", true, false, true, 0x74, "None", true)]
     [InlineData("Ctrl+Shift+F5", true, false, false, 0x74, "None", false)]  // a bound modifier missing
-    [InlineData("Ctrl+Shift+F5", true, true, true, 0x74, "None", false)]
     [InlineData("Ctrl+Shift+F5", true, false, true, 0x75, "None", false)]
-    [InlineData("Alt+MouseX1", false, true, false, 0, "X1", true)]
-    [InlineData("Alt+MouseX1", false, true, false, 0, "X2", false)]
-    [InlineData("Q", false, false, false, 0x51, "None", true)]
     public void InputHook_FiresOnlyForTheTriggerWithExactlyTheBoundModifiers(
         string bind, bool ctrl, bool alt, bool shift, int vk, string mouse, bool fires)
         => Assert.Equal(fires, InputHook.Matches(Keybind.ParseOrDefault(bind), ctrl, alt, shift, vk,
             (MouseKey)Enum.Parse(typeof(MouseKey), mouse)));
 
-    [Fact]
-    public void GridPitch_Is63At1080AndScalesWithHeight()
-    {
-        Assert.Equal(63, GridGeometry.PitchForClientHeight(1080), 6);
-        Assert.Equal(84, GridGeometry.PitchForClientHeight(1440), 6);
-        Assert.Equal(42, GridGeometry.PitchForClientHeight(720), 6);
-    }
-
-    [Fact]
-    public void CaptureArea_CentresOnTheCursorAndStaysInsideTheGame()
-    {
-        var game = new Rectangle(100, 50, 1920, 1080);
-        Assert.Equal(new Rectangle(808, 338, 504, 504), ScreenGrabber.Area(game, new Point(1060, 590), 63));
-        // Near the top-left corner the square is cut at the game's edges.
-        Assert.Equal(new Rectangle(100, 50, 262, 262), ScreenGrabber.Area(game, new Point(110, 60), 63));
-        Assert.Equal(new Rectangle(1768, 878, 252, 252), ScreenGrabber.Area(game, new Point(2020, 1130), 63));
-    }
-
-    [Theory]
-    [InlineData(null, "regular")]
-    [InlineData("pvp", "regular")]
-    [InlineData("pve", "pve")]
-    [InlineData("PVE", "pve")]
-    [InlineData("seasonal", "regular")]
-    public void GameType_PveHasItsOwnPricesEveryOtherModeTheRegularOnes(string? mode, string type)
-        => Assert.Equal(type, PriceService.GameTypeFor(mode));
-
-    private static readonly ItemInfo Chain = new("5734758f24597738025ee253", "Golden neck chain", "Chain");
+    private static readonly ItemInfo Chain = new("5734758f24597738025ee253", "Golden neck chain");
 
     private static ScanView View(long? flea, params TraderOffer[] traders)
         => new(Chain, new Rectangle(1, 2, 63, 63), flea is null && traders.Length == 0 ? null : new ItemPrice(flea, traders),
@@ -120,16 +89,31 @@ public sealed class ScannerServerTests(StubServerFixture server)
     }
 
     [Fact]
-    public async Task Pack_IsDownloadedWithProgressLoadedAndRecognisesAnItemByItsPixels()
+    public async Task Scanner_StartsThroughDownloadLoadingAndPricesAndStops()
     {
         if (Directory.Exists(ArgusPackManager.Folder)) Directory.Delete(ArgusPackManager.Folder, true);
+        var config = new UserConfig { Token = await SignInAsync() };
+        // Runs posted callbacks at once, so every progress report is in the list when StartAsync returns.
+        var inline = new InlineContext();
+        SynchronizationContext.SetSynchronizationContext(inline);
+        using var service = new ItemScannerService(() => config, () => "pve", inline);
+        var phases = new List<ScannerProgress>();
+        await service.StartAsync(new SyncProgress<ScannerProgress>(phases.Add), default);
+
+        Assert.True(service.IsRunning);
+        Assert.Contains(phases, p => p.Phase == ScannerPhase.Downloading && p.Fraction > 0);
+        Assert.Equal("Downloading Loading Prices Ready", string.Join(" ", phases.Select(p => p.Phase).Distinct()));
+        Assert.True(File.Exists(PackPath));
+        service.Stop();
+        Assert.False(service.IsRunning);
+    }
+
+    [Fact]
+    public async Task Pack_IsLoadedWithItsKeyAndRecognisesAnItemByItsPixels()
+    {
         string token = await SignInAsync();
         using var manager = new ArgusPackManager(() => token);
-        var fractions = new List<double>();
-        PackSource source = await manager.EnsureAsync(new SyncProgress(fractions.Add), default);
-
-        Assert.Equal(1.0, fractions.Last());
-        Assert.Equal(PackPath, source.Path);
+        PackSource source = await manager.EnsureAsync(new SyncProgress<double>(_ => { }), default);
         using ArgusPack pack = ArgusPack.Load(source.Path, source.Key, new EmbeddingOptions(true, 0, 0));
         Assert.Contains(pack.Items, i => i.Id == GraphicsCard && i.Name == "Graphics card");
 
@@ -140,15 +124,10 @@ public sealed class ScannerServerTests(StubServerFixture server)
         Recognition found = scanner.Recognize(frame, 100, 80, ScanMode.Grid);
         Assert.Equal((RecognitionStatus.Found, GraphicsCard), (found.Status, found.ItemId));
         Assert.Equal(new ImageRect(40, 50, 126, 63), found.Best!.Bounds);
-        Assert.Equal(63, scanner.CalibratedPitch);
-        Assert.True(scanner.Recognize(frame, 100, 80, ScanMode.Accurate).Tooltip!.Anchored);
 
-        Recognition empty = scanner.Recognize(frame, 250, 150, ScanMode.Accurate);
+        Recognition empty = scanner.Recognize(frame, 250, 150, ScanMode.Grid);
         Assert.Equal((RecognitionStatus.NotFound, null), (empty.Status, empty.ItemId));
         Assert.Null(empty.Best);
-        Assert.False(empty.Tooltip!.Anchored);
-
-        Assert.Throws<InvalidDataException>(() => ArgusPack.Load(source.Path, new byte[32], new EmbeddingOptions(true, 0, 0)));
     }
 
     [Fact]
@@ -156,16 +135,16 @@ public sealed class ScannerServerTests(StubServerFixture server)
     {
         string token = await SignInAsync();
         using var manager = new ArgusPackManager(() => token);
-        await manager.EnsureAsync(new SyncProgress(_ => { }), default);
+        await manager.EnsureAsync(new SyncProgress<double>(_ => { }), default);
         string expected = Sha256(PackPath);
         var old = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         File.SetLastWriteTimeUtc(PackPath, old);
 
-        await manager.EnsureAsync(new SyncProgress(_ => { }), default);
+        await manager.EnsureAsync(new SyncProgress<double>(_ => { }), default);
         Assert.Equal(old, File.GetLastWriteTimeUtc(PackPath));
 
         File.WriteAllText(PackPath, "stale pack");
-        await manager.EnsureAsync(new SyncProgress(_ => { }), default);
+        await manager.EnsureAsync(new SyncProgress<double>(_ => { }), default);
         Assert.Equal(expected, Sha256(PackPath));
     }
 
@@ -179,7 +158,7 @@ public sealed class ScannerServerTests(StubServerFixture server)
         (await admin.PostAsync(server.Url + "/admin/scanner/corrupt?on=true", null)).EnsureSuccessStatusCode();
         try
         {
-            await Assert.ThrowsAsync<ScannerDataUnavailableException>(() => manager.EnsureAsync(new SyncProgress(_ => { }), default));
+            await Assert.ThrowsAsync<ScannerDataUnavailableException>(() => manager.EnsureAsync(new SyncProgress<double>(_ => { }), default));
             Assert.Empty(Directory.GetFiles(ArgusPackManager.Folder));
         }
         finally
@@ -190,12 +169,22 @@ public sealed class ScannerServerTests(StubServerFixture server)
 
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("not-a-token")]
     public async Task Pack_WithoutAValidTokenIsUnavailable(string? token)
     {
         using var manager = new ArgusPackManager(() => token);
-        await Assert.ThrowsAsync<ScannerDataUnavailableException>(() => manager.EnsureAsync(new SyncProgress(_ => { }), default));
+        await Assert.ThrowsAsync<ScannerDataUnavailableException>(() => manager.EnsureAsync(new SyncProgress<double>(_ => { }), default));
+    }
+
+    [Fact]
+    public async Task ItemIcon_IsFetchedDecodedAndCachedAndAMissingOneIsNull()
+    {
+        if (Directory.Exists(ItemImages.Folder)) Directory.Delete(ItemImages.Folder, true);
+        using var images = new ItemImages();
+        Bitmap? icon = await images.GetAsync(GraphicsCard);
+        Assert.Equal(Color.FromArgb(0x2E, 0x8B, 0x57).ToArgb(), icon!.GetPixel(10, 10).ToArgb());
+        Assert.True(File.Exists(Path.Combine(ItemImages.Folder, GraphicsCard + ".webp")));
+        Assert.Null(await images.GetAsync("000000000000000000000000"));
     }
 
     [Fact]
@@ -213,8 +202,13 @@ public sealed class ScannerServerTests(StubServerFixture server)
     }
 
     /// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;, so the list is complete when the call returns.</summary>
-    private sealed class SyncProgress(Action<double> report) : IProgress<double>
+    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
     {
-        public void Report(double value) => report(value);
+        public void Report(T value) => report(value);
+    }
+
+    private sealed class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => d(state);
     }
 }

@@ -5,8 +5,9 @@ using System.Text;
 namespace TorlaVel.Tests;
 
 /// <summary>
-/// Starts the built stub server (stubs/Server/bin/Debug/net10.0/Server.dll) on the port that
-/// TORLAVEL_SERVER names, waits until it answers, and kills it when the tests are done.
+/// Starts the built stub server (stubs/Server/bin/Debug/net10.0/Server.dll), serving the installer
+/// stand-in as the update, on the port that TORLAVEL_SERVER names; waits until it answers, and
+/// kills it when the tests are done.
 /// </summary>
 public sealed class StubServerFixture : IDisposable
 {
@@ -24,9 +25,10 @@ public sealed class StubServerFixture : IDisposable
             root = root.Parent;
         }
 
-        var dll = Path.Combine(root?.FullName ?? throw new DirectoryNotFoundException("stubs/Server not found above the test folder"),
-            "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
-        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {new Uri(Url).Port}")
+        var stubs = Path.Combine(root?.FullName ?? throw new DirectoryNotFoundException("stubs/Server not found above the test folder"), "stubs");
+        var dll = Path.Combine(stubs, "Server", "bin", "Debug", "net10.0", "Server.dll");
+        var installer = Path.Combine(stubs, "Installer", "bin", "Debug", "net48", "Installer.exe");
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {new Uri(Url).Port} --installer \"{installer}\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
