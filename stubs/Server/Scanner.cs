@@ -1,7 +1,7 @@
 // Stand-in for the scanner part of the maker's API: the Argus pack offer, the pack file, its key,
-// item prices per game type and the item icons, from data/scanner/. The pack is built at startup from items.json
-// (plain JSON): IV + AES-256-CBC with a fixed stub key, IV derived from the content, so its SHA-256
-// is the same on every start.
+// item prices per game type, and for the host of the item icons, from data/scanner/. The pack is
+// built at startup from items.json (plain JSON): IV + AES-256-CBC with a fixed stub key, IV derived
+// from the content, so its SHA-256 is the same on every start.
 using System.Security.Cryptography;
 
 public static class ScannerEndpoints
