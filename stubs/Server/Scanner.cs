@@ -38,8 +38,8 @@ public static class ScannerEndpoints
             ? Results.Bytes(File.ReadAllBytes(Path.Combine(dir, $"prices-{gameType}.json")), "application/json")
             : Results.BadRequest("gameType must be regular or pve"));
         // The item icons, as the asset host serves them; an id without a file is a 404.
-        app.MapGet("/{id}-base-image.webp", (string id) => File.Exists(Path.Combine(dir, "icons", id + ".webp"))
-            ? Results.File(File.ReadAllBytes(Path.Combine(dir, "icons", id + ".webp")), "image/webp")
+        app.MapGet("/{id}-base-image.webp", (string id) => Path.Combine(dir, "icons", id + ".webp") is var icon && File.Exists(icon)
+            ? Results.File(File.ReadAllBytes(icon), "image/webp")
             : Results.NotFound());
         app.MapPost("/admin/scanner/corrupt", (bool on) =>
         {
