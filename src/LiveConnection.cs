@@ -69,7 +69,10 @@ internal sealed class LiveConnection : IDisposable
         }
 
         _cts = new CancellationTokenSource();
-        _loop = Task.Run(() => RunAsync(_cts.Token));
+        // The token is taken now: a StopAsync before the pool thread runs must not leave the loop
+        // reading a cleared or newer _cts.
+        var token = _cts.Token;
+        _loop = Task.Run(() => RunAsync(token));
     }
 
     // On app close: say goodbye to the server, then stop.

@@ -449,12 +449,13 @@ internal sealed class LogWatcher : IDisposable
                 var combined = tail + newContent;
                 // The tail keeps up to 4096 characters of earlier text so a pattern spanning the
                 // previous read and this one still matches; repeated matches in that overlap are
-                // absorbed by the task, map, mode and flow-line dedup.
+                // absorbed by the task, mode and flow-line dedup, and maps are taken from the new
+                // text only.
                 _tails[filePath] = combined.Length > TailLength
                     ? combined[^TailLength..]
                     : combined;
 
-                ProcessContent(combined);
+                ProcessContent(combined, tail.Length);
             }
             catch
             {
@@ -463,7 +464,7 @@ internal sealed class LogWatcher : IDisposable
         }
     }
 
-    private void ProcessContent(string content)
+    private void ProcessContent(string content, int newFrom)
     {
         // Collect everything first, then report it in the order it appears in the log.
         var events = new List<(int, Action)>();
@@ -489,7 +490,9 @@ internal sealed class LogWatcher : IDisposable
         foreach (Match match in MapBundlePattern.Matches(content))
         {
             var bundle = NormaliseBundleName(match.Groups[1].Value.Trim());
-            if (KnownMapBundles.Contains(bundle)) events.Add((match.Index, () => SetMap(bundle)));
+            // A map line in the retained tail was reported when it was new; taken again, two maps
+            // there would be reported anew on every scan.
+            if (match.Index >= newFrom && KnownMapBundles.Contains(bundle)) events.Add((match.Index, () => SetMap(bundle)));
         }
 
         foreach (Match match in RaidFlowPattern.Matches(content))
@@ -575,8 +578,8 @@ internal sealed class LogWatcher : IDisposable
 
     private void SetMap(string bundle)
     {
-        // The event fires only when the map differs from the last one reported, so tail re-reads
-        // do not repeat it.
+        // The event fires only when the map differs from the last one reported, so another raid
+        // on the same map does not repeat it.
         if (bundle == _lastDetectedMap) return;
         _lastDetectedMap = bundle;
         MapDetected?.Invoke(bundle);

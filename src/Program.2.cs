@@ -785,7 +785,10 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             // This check runs before the lock, so a call made while another flush is running may
             // find the queue empty and leave the new entries for the next connect or completion.
-            if (_pendingTasks.IsEmpty || _client is null || !_userConfig.IsPaired) return;
+            // The client is read once: StopLive may clear _client while this waits, and a stopped
+            // client's sync fails, which puts the batch back in the queue.
+            var client = _client;
+            if (_pendingTasks.IsEmpty || client is null || !_userConfig.IsPaired) return;
             await _flushLock.WaitAsync(ct);
             try
             {
@@ -801,7 +804,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                     // Duplicate ids within one mode are sent once; for example, [a, a, b] in "pve"
                     // sends [a, b].
                     var ids = batch.Select(t => t.TaskId).Distinct().ToArray();
-                    var result = await _client.SyncTasksAsync(_userConfig.Token, ids, batch.Key, _userConfig.Language, ct);
+                    var result = await client.SyncTasksAsync(_userConfig.Token, ids, batch.Key, _userConfig.Language, ct);
                     switch (result.Status)
                     {
                         case TaskSyncStatus.Success:

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace TorlaVel;
@@ -32,6 +33,7 @@ internal sealed class ScreenshotWatcher : IDisposable
         return Path.Combine(myDocs, "Escape From Tarkov", "Screenshots");
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void Start(string folder)
     {
         Stop();
@@ -73,12 +75,13 @@ internal sealed class ScreenshotWatcher : IDisposable
         if (_disposed || folder is null) return;
         _ = Task.Run(async () => {
             await Task.Delay(1000);
-            // Start runs on a pool thread here, so a restart can overlap a Start or Stop from
-            // another thread.
-            if (!_disposed) Start(folder);
+            // Start runs on a pool thread here; Start and Stop lock this instance, so the restart
+            // waits for a Start or Stop from another thread, and one after Dispose is skipped.
+            lock (this) { if (!_disposed) Start(folder); }
         });
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void Stop()
     {
         if (_fsw is not null)

@@ -55,7 +55,7 @@ internal sealed class ItemImages : IDisposable
             byte[]? bytes = File.Exists(path)
                 ? await File.ReadAllBytesAsync(path, ct)
                 : null;
-            // The disk copy wins whenever it exists, so an icon is downloaded at most once per
+            // The disk copy wins whenever it exists and decodes, so an icon is downloaded once per
             // folder.
             if (bytes is null)
             {
@@ -66,6 +66,9 @@ internal sealed class ItemImages : IDisposable
                 await File.WriteAllBytesAsync(path, bytes, ct);
             }
             image = Decode(bytes);
+            // A disk copy that does not decode (cut short by an interrupted write) is removed, so
+            // the next scan downloads the icon again.
+            if (image is null) File.Delete(path);
         }
         // A missing icon costs the overlay a placeholder and nothing else, so
         // every way of failing — no network, a 404, a file that will not

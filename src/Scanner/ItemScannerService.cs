@@ -129,8 +129,11 @@ internal sealed class ItemScannerService : IDisposable
         _minimal = null;
         _large?.Dispose();
         _large = null;
-        _scanner?.Dispose();
-        _scanner = null;
+        // A scan running on the worker thread still uses the scanner and pack; they are disposed
+        // once it ends, and a trigger after the exchange finds no scanner.
+        EvidenceScanner? scanner = Interlocked.Exchange(ref _scanner, null);
+        SpinWait.SpinUntil(() => Volatile.Read(ref _scanning) == 0);
+        scanner?.Dispose();
         _argus?.Dispose();
         _argus = null;
     }
