@@ -130,11 +130,11 @@ internal sealed class ScreenshotWatcher : IDisposable
         if (!float.TryParse(match.Groups["z"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var z)) return null;
         if (!float.TryParse(match.Groups["rx"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var rx)) return null;
         if (!float.TryParse(match.Groups["ry"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var ry)) return null;
-        if (!float.TryParse(match.Groups["rz"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var qz)) return null;
-        if (!float.TryParse(match.Groups["rw"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var qw)) return null;
+        if (!float.TryParse(match.Groups["rz"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var rz)) return null;
+        if (!float.TryParse(match.Groups["rw"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var rw)) return null;
 
         // Calculate heading (yaw) around the vertical axis.
-        float yaw = QuaternionToYawDegrees(rx, ry, qz, qw);
+        float yaw = QuaternionToYawDegrees(rx, ry, rz, rw);
 
         return new PositionData(x, y, z, yaw);
     }
@@ -147,14 +147,14 @@ internal sealed class ScreenshotWatcher : IDisposable
         // This is the standard yaw extraction for a Y-up quaternion: atan2(2(wy + xz), 1 - 2(y² +
         // z²)). For the identity quaternion (0,0,0,1) it gives 0°, and for (0, 0.7071, 0, 0.7071)
         // it gives 90°.
-        float num = 2f * (rw * ry + rx * rz);
-        float num2 = 1f - 2f * (ry * ry + rz * rz);
+        float sinYaw = 2f * (rw * ry + rx * rz);
+        float cosYaw = 1f - 2f * (ry * ry + rz * rz);
         // The constant is 180/π and converts radians to degrees. Atan2 returns -180 to 180, so -90
         // becomes 270 below.
-        float num3 = (float)(Math.Atan2(num, num2) * 57.29577951308232);
-        if (num3 < 0f)
-            num3 += 360f;   // wrap negative angles into 0-360
-        return num3;
+        float degrees = (float)(Math.Atan2(sinYaw, cosYaw) * 57.29577951308232);
+        if (degrees < 0f)
+            degrees += 360f;   // wrap negative angles into 0-360
+        return degrees;
     }
 
     public void Dispose()
