@@ -181,14 +181,14 @@ internal sealed class LiveConnection : IDisposable
         var attempt = 0;
         while (!ct.IsCancellationRequested)
         {
-            var watcherToken = _token();
+            var token = _token();
             // No token means signed out: the loop ends without retrying.
-            if (string.IsNullOrEmpty(watcherToken))
+            if (string.IsNullOrEmpty(token))
             {
                 return;
             }
 
-            var outcome = await ConnectOnceAsync(watcherToken, ct);
+            var outcome = await ConnectOnceAsync(token, ct);
 
             if (outcome == Outcome.Unlinked)
             {

@@ -84,7 +84,7 @@ internal static class Localization
             }
             else if (property.Value.ValueKind == JsonValueKind.String)
             {
-                result[key] = property.Value.GetString() !;
+                result[key] = property.Value.GetString()!;
             }
             else
             {

@@ -244,7 +244,7 @@ internal sealed class LogWatcher : IDisposable
             var mode = recent
                 .Select(f => LastGameModeIn(f.FullName))
                 .Where(found => found != null)
-                .OrderByDescending(found => found!.Value.Item2, StringComparer.Ordinal)
+                .OrderByDescending(found => found!.Value.Timestamp, StringComparer.Ordinal)
                 .FirstOrDefault();
 
             // When no log from the last 48 hours names a mode, the 20 most recently touched logs
@@ -260,7 +260,7 @@ internal sealed class LogWatcher : IDisposable
             }
 
             if (mode != null && !ct.IsCancellationRequested)
-                SetGameMode(mode.Value.Item1, mode.Value.Item2);
+                SetGameMode(mode.Value.Mode, mode.Value.Timestamp);
 
             // Files are checked newest first, and the first with a known map bundle decides the
             // map.
